@@ -36,6 +36,7 @@ namespace SDPRIP_Report.Tests
 			}
 			finally
 			{
+				Application.DoEvents();
 				Thread.CurrentThread.CurrentUICulture = before;
 			}
 		}
