@@ -11,7 +11,19 @@ namespace SDPRIP_Report.Tests
 	// Report job end to end: the built exe copied alone, run with mono and driven with xdotool
 	public class ReportTests : IDisposable
 	{
+		static readonly string stubs = Stubs(AppDomain.CurrentDomain.BaseDirectory);
 		readonly string root = Path.Combine(Path.GetTempPath(), "sdprip-" + Guid.NewGuid().ToString("N"));
+
+		string EventLogType
+		{
+			get { return "local:" + Path.Combine(root, "eventlog"); }
+		}
+
+		static string Stubs(string folder)
+		{
+			while(!Directory.Exists(Path.Combine(folder, "stubs"))) folder = Path.GetDirectoryName(folder.TrimEnd('/'));
+			return Path.Combine(folder, "stubs");
+		}
 
 		public void Dispose()
 		{
@@ -48,11 +60,9 @@ namespace SDPRIP_Report.Tests
 			File.Copy(typeof(Form1).Assembly.Location, exe, true);
 			ProcessStartInfo p = new ProcessStartInfo("mono", "\"" + exe + "\"");
 			p.UseShellExecute = false;
-			string stubs = AppDomain.CurrentDomain.BaseDirectory;
-			while(!Directory.Exists(Path.Combine(stubs, "stubs"))) stubs = Path.GetDirectoryName(stubs.TrimEnd('/'));
-			p.EnvironmentVariables["PATH"] = Path.Combine(stubs, "stubs") + ":" + Environment.GetEnvironmentVariable("PATH");
+			p.EnvironmentVariables["PATH"] = stubs + ":" + Environment.GetEnvironmentVariable("PATH");
 			p.EnvironmentVariables["MONO_IOMAP"] = "all";
-			p.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + Path.Combine(root, "eventlog");
+			p.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = EventLogType;
 			p.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(root, "registry");
 			Process tool = Process.Start(p);
 			Press("Start");
@@ -72,13 +82,13 @@ namespace SDPRIP_Report.Tests
 			}
 		}
 
-		// Waits for the zip, confirms the message and waits for the tool to end; returns the zip.
-		static ZipArchive Finish(Process tool, string toolDir)
+		// Waits for the zip, confirms the message and waits for the tool to end; returns the zip's path.
+		static string Finish(Process tool, string toolDir)
 		{
 			for(int i = 0; i < 300 && Directory.GetFiles(toolDir, "*.zip").Length == 0; i++) Thread.Sleep(200);
 			Press("OK");
 			Assert.True(tool.WaitForExit(60000));
-			return ZipFile.OpenRead(Assert.Single(Directory.GetFiles(toolDir, "*.zip")));
+			return Assert.Single(Directory.GetFiles(toolDir, "*.zip"));
 		}
 
 		static string Text(ZipArchive zip, string name)
@@ -92,15 +102,16 @@ namespace SDPRIP_Report.Tests
 			string rip = MakeRip();
 			string toolDir = Path.Combine(rip, "tool");
 			Write(Path.Combine(toolDir, "SDP-RIP.exe"), "");
-			Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(root, "eventlog"));
+			Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", EventLogType);
 			EventLog.WriteEntry("ReportTest", "seeded error one", EventLogEntryType.Error);
 			EventLog.WriteEntry("ReportTest", "seeded information", EventLogEntryType.Information);
 			EventLog.WriteEntry("ReportTest", "seeded error two", EventLogEntryType.Error);
 			Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
 			DateTime started = DateTime.Now;
-			using(ZipArchive zip = Finish(Start(toolDir), toolDir))
+			string zipFile = Finish(Start(toolDir), toolDir);
+			using(ZipArchive zip = ZipFile.OpenRead(zipFile))
 			{
-				DateTime named = DateTime.ParseExact(Path.GetFileName(Directory.GetFiles(toolDir, "*.zip")[0]), "'SDP-RIP_'yyMMdd_HHmm'.zip'", null);
+				DateTime named = DateTime.ParseExact(Path.GetFileName(zipFile), "'SDP-RIP_'yyMMdd_HHmm'.zip'", null);
 				Assert.InRange(named, started.AddSeconds(-started.Second - 1), DateTime.Now);
 				string[] names = zip.Entries.Select(e => e.FullName).ToArray();
 				foreach(string name in new[] { "ripmate.ini", "SW/Config/Devices/Printer/device.cfg", "SW/Config/Page Setups/A4.ps", "SW/Config/general.cfg", "SW/AI/ai.cfg", "SW/Page Features/feature.ps", "SW/Sys/sys.cfg", "SW/version" })
@@ -137,7 +148,7 @@ namespace SDPRIP_Report.Tests
 			Assert.False(Directory.Exists(Path.Combine(rip, "Report")));
 			tool = Start(toolDir);
 			Press("OK");
-			using(ZipArchive zip = Finish(tool, toolDir))
+			using(ZipArchive zip = ZipFile.OpenRead(Finish(tool, toolDir)))
 			{
 				Assert.Contains("1.0", Text(zip, "SW/version"));
 			}
