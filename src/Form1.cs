@@ -84,6 +84,7 @@ namespace SDPRIP_Report
 		
 		void StartZIP()
 		{
+			bool zipped = false;
 			try
 			{
 				DateTime dtDate = DateTime.Now;
@@ -97,15 +98,16 @@ namespace SDPRIP_Report
 				// The zip goes to AppPath rather than into WokPath, so the archive never includes
 				// itself. The name follows SDP-RIP_yyMMdd_HHmm.zip.
 				tZip.CreateZip(zipFile,WokPath,true,null);
+				zipped = true;
 				MessageBox.Show(zipFile + ms);
 			}
 			catch(Exception e) {MessageBox.Show(e.Message);}
 			//
 			try
 			{
-				// The Report folder and the extracted library are removed after zipping. Any
-				// failure here, such as a file still in use, is ignored.
-				Directory.Delete(WokPath,true);
+				// The Report folder is removed only once the zip is made, and the extracted library
+				// always. Any failure here, such as a file still in use, is ignored.
+				if(zipped) Directory.Delete(WokPath,true);
 				File.Delete(AppPath+"ICSharpCode.SharpZipLib.dll");
 			}
 			catch{}
@@ -338,14 +340,17 @@ namespace SDPRIP_Report
 				// Each output is read to the end before the next process starts, so the three
 				// listings stay in order.
 				rLine += f.StandardOutput.ReadToEnd();
+				f.Dispose();
 				//
 				p.Arguments = "/c dir SW";
 				f = System.Diagnostics.Process.Start(p);
 				rLine += f.StandardOutput.ReadToEnd();
+				f.Dispose();
 				//
 				p.Arguments = "/c dir SW\\fonts";
 				f = System.Diagnostics.Process.Start(p);
 				rLine += f.StandardOutput.ReadToEnd();
+				f.Dispose();
 			}
 			catch(Exception e){ rLine += e.Message.ToString();}
 			_SaveFile(WokPath+"\\Directory.txt",rLine);
@@ -381,6 +386,7 @@ namespace SDPRIP_Report
 				p.Arguments = "/c ipconfig";
 				System.Diagnostics.Process f = System.Diagnostics.Process.Start(p);
 				retLine += f.StandardOutput.ReadToEnd() + CR;
+				f.Dispose();
 			}
 			catch(Exception e)	{retLine += CR+e.Message.ToString()+CR;}
 			//
