@@ -65,7 +65,7 @@ namespace SDPRIP_Report
 
 		void button1_Click(object sender, EventArgs e)
 		{
-			// Init must run first: it sets RipPath, WokPath and the current directory that every
+			// Init must run first: it sets RipPath, WorkPath and the current directory that every
 			// later step relies on.
 			Init();
 			//
@@ -95,9 +95,9 @@ namespace SDPRIP_Report
 				string ms = " is created. \n Send it to customer support";
 				if(Thread.CurrentThread.CurrentUICulture.Name == "ja-JP") ms= "が作成されました";
 				string zipFile=AppPath+"SDP-RIP_"+dtStr+".zip";
-				// The zip goes to AppPath rather than into WokPath, so the archive never includes
+				// The zip goes to AppPath rather than into WorkPath, so the archive never includes
 				// itself. The name follows SDP-RIP_yyMMdd_HHmm.zip.
-				tZip.CreateZip(zipFile,WokPath,true,null);
+				tZip.CreateZip(zipFile,WorkPath,true,null);
 				zipped = true;
 				MessageBox.Show(zipFile + ms);
 			}
@@ -107,7 +107,7 @@ namespace SDPRIP_Report
 			{
 				// The Report folder is removed only once the zip is made, and the extracted library
 				// always. Any failure here, such as a file still in use, is ignored.
-				if(zipped) Directory.Delete(WokPath,true);
+				if(zipped) Directory.Delete(WorkPath,true);
 				File.Delete(AppPath+"ICSharpCode.SharpZipLib.dll");
 			}
 			catch{}
@@ -115,7 +115,7 @@ namespace SDPRIP_Report
 
 		string AppPath;
 		string RipPath;
-		string WokPath;
+		string WorkPath;
 		void Init()
 		{
 			//
@@ -152,13 +152,13 @@ namespace SDPRIP_Report
 			// ShowDirectory depend on this current directory.
 			Directory.SetCurrentDirectory(RipPath);
 			//
-			WokPath = RipPath + "Report";
+			WorkPath = RipPath + "Report";
 			try
 			{
 				// Any Report folder left from an earlier run is wiped, so the archive holds only
 				// this run's data.
-				if(Directory.Exists(WokPath)) Directory.Delete(WokPath,true);
-				Directory.CreateDirectory(WokPath);
+				if(Directory.Exists(WorkPath)) Directory.Delete(WorkPath,true);
+				Directory.CreateDirectory(WorkPath);
 				//
 				string tDll = System.IO.Path.Combine(AppPath, "ICSharpCode.SharpZipLib.dll");
 				// FastZip is referenced only in StartZIP, so the library is needed only after this
@@ -181,7 +181,7 @@ namespace SDPRIP_Report
 		{
 			string SrcPath,DstPath;
 			SrcPath = RipPath+"SW\\";
-			DstPath = WokPath+"\\SW\\";
+			DstPath = WorkPath+"\\SW\\";
 			Directory.CreateDirectory(DstPath);
 			//
 			_FolderCopy(SrcPath, DstPath, @"Config\Devices");
@@ -217,7 +217,7 @@ namespace SDPRIP_Report
 		//Copy to Windows directory files
 		void CopyEtc()
 		{
-			string DstPath = WokPath+"\\";
+			string DstPath = WorkPath+"\\";
 			string ProFilesPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonProgramFiles);
 			ProFilesPath = Path.Combine(ProFilesPath, @"Global Graphics Software\");
 			_FileCopy(ProFilesPath, DstPath, "hls.log");
@@ -353,7 +353,7 @@ namespace SDPRIP_Report
 				f.Dispose();
 			}
 			catch(Exception e){ rLine += e.Message.ToString();}
-			_SaveFile(WokPath+"\\Directory.txt",rLine);
+			_SaveFile(WorkPath+"\\Directory.txt",rLine);
 			label1.Text += "..";
 			this.Refresh();
 		}
@@ -428,7 +428,7 @@ namespace SDPRIP_Report
 				}
 			}
 			catch(Exception e) {retLine += CR+e.Message.ToString()+CR;}
-			_SaveFile(WokPath+"\\Status.txt",retLine);
+			_SaveFile(WorkPath+"\\Status.txt",retLine);
 			label1.Text += "..";
 			this.Refresh();
 		}
