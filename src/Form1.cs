@@ -223,8 +223,7 @@ namespace SDPRIP_Report
 			_FileCopy(ProFilesPath, DstPath, "hls.log");
 			string SysPath = Environment.GetFolderPath(System.Environment.SpecialFolder.System)+@"\..\";
 			_FileCopy(SysPath, DstPath, @"xitron33.ini");
-			string RipCopyPath = RipPath;
-			_FileCopy(RipCopyPath, DstPath, @"ripmate.ini");
+			_FileCopy(RipPath, DstPath, @"ripmate.ini");
 			label1.Text += "..";
 			this.Refresh();
 		}
@@ -352,7 +351,7 @@ namespace SDPRIP_Report
 				rLine += f.StandardOutput.ReadToEnd();
 				f.Dispose();
 			}
-			catch(Exception e){ rLine += e.Message.ToString();}
+			catch(Exception e){ rLine += e.Message;}
 			_SaveFile(WorkPath+"\\Directory.txt",rLine);
 			label1.Text += "..";
 			this.Refresh();
@@ -388,7 +387,7 @@ namespace SDPRIP_Report
 				retLine += f.StandardOutput.ReadToEnd() + CR;
 				f.Dispose();
 			}
-			catch(Exception e)	{retLine += CR+e.Message.ToString()+CR;}
+			catch(Exception e)	{retLine += CR+e.Message+CR;}
 			//
 			try
 			{
@@ -427,7 +426,7 @@ namespace SDPRIP_Report
 					}
 				}
 			}
-			catch(Exception e) {retLine += CR+e.Message.ToString()+CR;}
+			catch(Exception e) {retLine += CR+e.Message+CR;}
 			_SaveFile(WorkPath+"\\Status.txt",retLine);
 			label1.Text += "..";
 			this.Refresh();
