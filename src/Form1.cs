@@ -372,8 +372,8 @@ namespace SDPRIP_Report
 				foreach (ManagementObject m in nc1)
 	            		{
 					// WMI reports these values in kilobytes.
-					retLine += "Total\t"+m["TotalVisibleMemorySize"]+System.Environment.NewLine;
-					retLine += "Free\t"+m["FreePhysicalMemory"]+System.Environment.NewLine;
+					retLine += "Total\t"+m["TotalVisibleMemorySize"]+CR;
+					retLine += "Free\t"+m["FreePhysicalMemory"]+CR;
 	              			m.Dispose();
 	            		}
 	            		//
